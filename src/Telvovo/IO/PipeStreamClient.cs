@@ -27,9 +27,9 @@ namespace Telvovo.IO
             Start();
         }
 
-        ///<inheritdoc cref="StreamClient.SendRoutine(ManualResetEvent, ref bool, ManualResetEvent, ManualResetEvent, byte[])"/>
+        ///<inheritdoc cref="StreamClient.SendRoutine(ManualResetEvent, ref bool, ManualResetEvent, ManualResetEvent, ref byte[])"/>
         protected override void SendRoutine(ManualResetEvent hasConnectedResult, ref bool connectedResult, 
-            ManualResetEvent dataReady, ManualResetEvent dataSended, byte[] data)
+            ManualResetEvent dataReady, ManualResetEvent dataSended, ref byte[] data)
         {
             NamedPipeClientStream pipeClient = null;
             try
@@ -45,7 +45,13 @@ namespace Telvovo.IO
 
             while (!pipeClient.IsConnected)
             {
-                pipeClient.Connect(500);
+                try
+                {
+                    pipeClient.Connect(500);
+                }
+                catch (TimeoutException)
+                {
+                }
                 if (IsCancellationRequired)
                     return;
             }

@@ -54,7 +54,7 @@ namespace Telvovo.IO
         /// <param name="dataReady">For waiting start send data event.</param>
         /// <param name="dataSended">Object must call Set() method after complete send routine.</param>
         /// <param name="data">Data will be send.</param>
-        protected abstract void SendRoutine(ManualResetEvent hasConnectedResult, ref bool connectedResult, ManualResetEvent dataReady, ManualResetEvent dataSended, byte[] data);
+        protected abstract void SendRoutine(ManualResetEvent hasConnectedResult, ref bool connectedResult, ManualResetEvent dataReady, ManualResetEvent dataSended, ref byte[] data);
 
         /// <summary>
         /// Waits while client process connect command, but not longer then timeout milliseconds.
@@ -153,7 +153,7 @@ namespace Telvovo.IO
         /// </summary>
         protected override void Routine()
         {
-            SendRoutine(hasConnectedResult, ref connectedResult, dataReady, dataSended, data);
+            SendRoutine(hasConnectedResult, ref connectedResult, dataReady, dataSended, ref data);
         }
     }
 }

@@ -74,7 +74,7 @@ namespace Telvovo.Utils
         }
         public NVEncoder Add(string name, byte value)
         {
-            return Add(name, BitConverter.GetBytes((Int16)value));
+            return Add(name, new[] { value });
         }
 
         public byte[] ToPackage()

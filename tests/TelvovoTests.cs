@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Telvovo.IO;
+using Telvovo.Utils;
+using Xunit;
+
+namespace LMaxFeeder.Tests
+{
+    public class TelvovoTests
+    {
+        static string uniquePipeName()
+        {
+            return "telvovo_test_" + Guid.NewGuid().ToString("N");
+        }
+
+        [Fact]
+        public void MessagePipeAnswersEachRequestAndRefusesASecondServer()
+        {
+            string name = uniquePipeName();
+            var server = new PipeMessageServer(name, (source, param, request, response) =>
+            {
+                response.AddRange(Encoding.UTF8.GetBytes((string)param + Encoding.UTF8.GetString(request)));
+            }, "echo:");
+            try
+            {
+                Assert.True(server.WaitCreate(5000));
+                var second = new PipeMessageServer(name, null);
+                Assert.False(second.WaitCreate(5000));
+
+                var client = new PipeMessageClient(".", name);
+                Assert.True(client.Send(Encoding.UTF8.GetBytes("one"), 5000));
+                Assert.Equal("echo:one", Encoding.UTF8.GetString(client.Response));
+                Assert.True(client.Send(Encoding.UTF8.GetBytes("two"), 5000));
+                Assert.Equal("echo:two", Encoding.UTF8.GetString(client.Response));
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void StreamPipeDeliversEachSendToTheServer()
+        {
+            string name = uniquePipeName();
+            var received = new List<byte[]>();
+            // The client is made first: it keeps trying until the server is there.
+            var client = new PipeStreamClient(".", name);
+            Thread.Sleep(800);
+            var server = new PipeStreamServer(4, name, (source, param, data) =>
+            {
+                lock (received) { received.Add(data.ToArray()); }
+            });
+            try
+            {
+                Assert.True(client.WaitConnect(5000));
+                Assert.True(client.Send(new byte[] { 1, 2, 3, 4 }));
+                Assert.True(client.WaitCanSend(5000));
+                Assert.True(client.Send(new byte[] { 5, 6, 7, 8 }));
+                Assert.True(client.WaitCanSend(5000));
+
+                SpinWait.SpinUntil(() => { lock (received) { return received.Count >= 2; } }, 5000);
+                lock (received)
+                {
+                    Assert.Equal(new byte[] { 1, 2, 3, 4 }, received[0]);
+                    Assert.Equal(new byte[] { 5, 6, 7, 8 }, received[1]);
+                }
+            }
+            finally
+            {
+                server.Stop();
+                client.Stop();
+            }
+        }
+
+        [Fact]
+        public void NameValuePackageReadsBackByNameInAnyOrder()
+        {
+            var package = NVEncoder.Create("s", "Grüße")
+                .Add("i", -5)
+                .Add("u", 4000000000u)
+                .Add("l", -9000000000L)
+                .Add("ul", 18000000000000000000UL)
+                .Add("d", 2.5)
+                .Add("b", (byte)7)
+                .Add("a", new byte[] { 9, 8 })
+                .ToPackage();
+
+            var d = new NVDecoder(package);
+            Assert.Equal(new byte[] { 9, 8 }, d.ReadData("a"));
+            Assert.Equal((byte)7, d.ReadByte("b"));
+            Assert.Equal(2.5, d.ReadDouble("d"));
+            Assert.Equal(-5, d.ReadInt("i"));
+            Assert.Equal("Grüße", d.ReadString("s"));
+            Assert.Equal(18000000000000000000UL, d.ReadUInt64("ul"));
+            Assert.Equal(-9000000000L, d.ReadInt64("l"));
+            Assert.Equal(4000000000u, d.ReadUInt("u"));
+            Assert.Null(d.ReadString("missing"));
+            Assert.Equal(0, d.ReadInt("missing"));
+        }
+
+        [Fact]
+        public void ValuePackageReadsBackInOrder()
+        {
+            var package = new VEncoder()
+                .Add("Grüße")
+                .Add(-5)
+                .Add(4000000000u)
+                .Add(-9000000000L)
+                .Add(18000000000000000000UL)
+                .Add(2.5)
+                .Add((byte)7)
+                .Add(new byte[] { 9, 8 })
+                .ToArray();
+
+            var d = new VDecoder(package);
+            Assert.Equal("Grüße", d.ReadString());
+            Assert.Equal(-5, d.ReadInt());
+            Assert.Equal(4000000000u, d.ReadUInt());
+            Assert.Equal(-9000000000L, d.ReadInt64());
+            Assert.Equal(18000000000000000000UL, d.ReadUInt64());
+            Assert.Equal(2.5, d.ReadDouble());
+            Assert.Equal((byte)7, d.ReadByte());
+            Assert.Equal(new byte[] { 9, 8 }, d.ReadData());
+        }
+    }
+}
