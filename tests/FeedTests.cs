@@ -131,9 +131,11 @@ namespace LMaxFeeder.Tests
             return SpinWait.SpinUntil(() => { lock (log) return log.Any(l => l.StartsWith(start)); }, msTimeout);
         }
 
-        static DorvevikReceiver start(FeedWindow window, FeedServerProcess server, string password = "pw", bool forceCloseAll = false)
+        static DorvevikReceiver start(FeedWindow window, FeedServerProcess server, string password = "pw", bool forceCloseAll = false, int reconnectSeconds = 10)
         {
+            // As MainWindow.Start does: timeouts first, then the start.
             var receiver = new DorvevikReceiver();
+            receiver.SetTimeouts(reconnectSeconds);
             receiver.Start(window, "trader", password, "127.0.0.1", server.Port, forceCloseAll);
             return receiver;
         }
@@ -222,8 +224,7 @@ namespace LMaxFeeder.Tests
             var server = new FeedServerProcess(quotesFile);
             int port = server.Port;
             var window = new FeedWindow();
-            var receiver = start(window, server);
-            receiver.SetTimeouts(2);
+            var receiver = start(window, server, reconnectSeconds: 2);
             Assert.True(SpinWait.SpinUntil(() => receiver.state == DorvevikReceiverState.Connected, 10000));
 
             server.Dispose();
