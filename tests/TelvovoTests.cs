@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO.Pipes;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -73,6 +74,40 @@ namespace LMaxFeeder.Tests
             {
                 server.Stop();
                 client.Stop();
+            }
+        }
+
+        [Fact]
+        public void StreamPipeServesClientsInTurnAndStopsReadingWhenOneEnds()
+        {
+            string name = uniquePipeName();
+            var received = new List<byte[]>();
+            var server = new PipeStreamServer(4, name, (source, param, data) =>
+            {
+                lock (received) { received.Add(data.ToArray()); }
+            });
+            try
+            {
+                foreach (var record in new[] { new byte[] { 1, 2, 3, 4 }, new byte[] { 5, 6, 7, 8 } })
+                {
+                    using (var client = new NamedPipeClientStream(".", name, PipeDirection.InOut))
+                    {
+                        client.Connect(5000);
+                        client.Write(record, 0, record.Length);
+                    }
+                    SpinWait.SpinUntil(() => { lock (received) { return received.Count > 0 && received[received.Count - 1].SequenceEqual(record); } }, 5000);
+                }
+                Thread.Sleep(500);
+                lock (received)
+                {
+                    Assert.Equal(2, received.Count);
+                    Assert.Equal(new byte[] { 1, 2, 3, 4 }, received[0]);
+                    Assert.Equal(new byte[] { 5, 6, 7, 8 }, received[1]);
+                }
+            }
+            finally
+            {
+                server.Stop();
             }
         }
 

@@ -77,7 +77,13 @@ namespace Telvovo.IO
                             return;
                         }
 
-                        pipeServer.EndRead(readResult);
+                        // A read of 0 bytes means the client has gone: the pipe is freed for the
+                        // next client, which the outer loop waits for.
+                        if (pipeServer.EndRead(readResult) == 0)
+                        {
+                            pipeServer.Disconnect();
+                            break;
+                        }
                         handler(this, handlerParam, buffer);
                     }
                 }
