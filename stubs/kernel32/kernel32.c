@@ -63,16 +63,19 @@ static int handleFd(intptr_t handle)
     return fd;
 }
 
-static intptr_t openMapping(const uint16_t *name, int flags, off_t size)
+/* Only pagefile-backed mappings (hFile INVALID_HANDLE_VALUE) are made, as QuoteWriter asks. */
+intptr_t CreateFileMappingW(intptr_t hFile, void *securityAttrs, uint32_t protect,
+    uint32_t maxSizeHigh, uint32_t maxSizeLow, const uint16_t *name)
 {
     char path[1024];
+    off_t size = (off_t)(((uint64_t)maxSizeHigh << 32) | maxSizeLow);
+    struct stat st;
     if (name == NULL || !shmName(name, path, sizeof(path)))
         return 0;
-    int fd = shm_open(path, flags, 0666);
+    int fd = shm_open(path, O_CREAT | O_RDWR, 0666);
     if (fd < 0)
         return 0;
-    struct stat st;
-    if (size > 0 && (fstat(fd, &st) != 0 || (st.st_size < size && ftruncate(fd, size) != 0)))
+    if (fstat(fd, &st) != 0 || (st.st_size < size && ftruncate(fd, size) != 0))
     {
         close(fd);
         return 0;
@@ -80,34 +83,14 @@ static intptr_t openMapping(const uint16_t *name, int flags, off_t size)
     return addHandle(fd);
 }
 
-/* Only pagefile-backed mappings (hFile INVALID_HANDLE_VALUE) are made, as QuoteWriter asks. */
-intptr_t CreateFileMappingW(intptr_t hFile, void *securityAttrs, uint32_t protect,
-    uint32_t maxSizeHigh, uint32_t maxSizeLow, const uint16_t *name)
-{
-    return openMapping(name, O_CREAT | O_RDWR, (off_t)(((uint64_t)maxSizeHigh << 32) | maxSizeLow));
-}
-
-intptr_t OpenFileMappingW(uint32_t access, uint32_t inheritHandle, const uint16_t *name)
-{
-    return openMapping(name, O_RDWR, 0);
-}
-
-/* nBytes 0 maps the whole object; the offset must be a multiple of the page size. */
+/* The offset must be a multiple of the page size. */
 void *MapViewOfFile(intptr_t hMapping, uint32_t access, uint32_t offHigh, uint32_t offLow, uint32_t nBytes)
 {
     int fd = handleFd(hMapping);
     off_t offset = (off_t)(((uint64_t)offHigh << 32) | offLow);
-    size_t length = nBytes;
-    struct stat st;
     if (fd < 0)
         return NULL;
-    if (length == 0)
-    {
-        if (fstat(fd, &st) != 0 || st.st_size <= offset)
-            return NULL;
-        length = (size_t)(st.st_size - offset);
-    }
-    void *address = mmap(NULL, length, PROT_READ | PROT_WRITE, MAP_SHARED, fd, offset);
+    void *address = mmap(NULL, nBytes, PROT_READ | PROT_WRITE, MAP_SHARED, fd, offset);
     if (address == MAP_FAILED)
         return NULL;
     pthread_mutex_lock(&lock);
@@ -116,13 +99,13 @@ void *MapViewOfFile(intptr_t hMapping, uint32_t access, uint32_t offHigh, uint32
         if (views[i].address == NULL)
         {
             views[i].address = address;
-            views[i].length = length;
+            views[i].length = nBytes;
             pthread_mutex_unlock(&lock);
             return address;
         }
     }
     pthread_mutex_unlock(&lock);
-    munmap(address, length);
+    munmap(address, nBytes);
     return NULL;
 }
 
