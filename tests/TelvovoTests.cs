@@ -36,6 +36,20 @@ namespace LMaxFeeder.Tests
                 Assert.Equal("echo:one", Encoding.UTF8.GetString(client.Response));
                 Assert.True(client.Send(Encoding.UTF8.GetBytes("two"), 5000));
                 Assert.Equal("echo:two", Encoding.UTF8.GetString(client.Response));
+
+                // A request and an answer longer than one read returns still arrive whole.
+                string large = new string('x', 1 << 20);
+                Assert.True(client.Send(Encoding.UTF8.GetBytes(large), 5000));
+                Assert.Equal("echo:" + large, Encoding.UTF8.GetString(client.Response));
+
+                // A server that drops the pipe while the request is written gives a failed send.
+                string dropName = uniquePipeName();
+                new Thread(() =>
+                {
+                    using (var pipe = new NamedPipeServerStream(dropName))
+                        pipe.WaitForConnection();
+                }).Start();
+                Assert.False(new PipeMessageClient(".", dropName).Send(Encoding.UTF8.GetBytes(large), 5000));
             }
             finally
             {
@@ -69,6 +83,12 @@ namespace LMaxFeeder.Tests
                     Assert.Equal(new byte[] { 1, 2, 3, 4 }, received[0]);
                     Assert.Equal(new byte[] { 5, 6, 7, 8 }, received[1]);
                 }
+
+                // Once the server is gone, a send ends the client instead of the process.
+                server.Stop();
+                Assert.True(client.Send(new byte[] { 9, 9, 9, 9 }));
+                Assert.True(client.Wait(5000));
+                Assert.False(client.Send(new byte[] { 9, 9, 9, 9 }));
             }
             finally
             {
@@ -88,7 +108,8 @@ namespace LMaxFeeder.Tests
             });
             try
             {
-                foreach (var record in new[] { new byte[] { 1, 2, 3, 4 }, new byte[] { 5, 6, 7, 8 } })
+                // The last record is shorter than the buffer: only its own byte is handed on.
+                foreach (var record in new[] { new byte[] { 1, 2, 3, 4 }, new byte[] { 5, 6, 7, 8 }, new byte[] { 9 } })
                 {
                     using (var client = new NamedPipeClientStream(".", name, PipeDirection.InOut))
                     {
@@ -100,9 +121,10 @@ namespace LMaxFeeder.Tests
                 Thread.Sleep(500);
                 lock (received)
                 {
-                    Assert.Equal(2, received.Count);
+                    Assert.Equal(3, received.Count);
                     Assert.Equal(new byte[] { 1, 2, 3, 4 }, received[0]);
                     Assert.Equal(new byte[] { 5, 6, 7, 8 }, received[1]);
+                    Assert.Equal(new byte[] { 9 }, received[2]);
                 }
             }
             finally
@@ -148,6 +170,7 @@ namespace LMaxFeeder.Tests
                 .Add(18000000000000000000UL)
                 .Add(2.5)
                 .Add((byte)7)
+                .Add((byte[])null)
                 .Add(new byte[] { 9, 8 })
                 .ToArray();
 
@@ -159,6 +182,7 @@ namespace LMaxFeeder.Tests
             Assert.Equal(18000000000000000000UL, d.ReadUInt64());
             Assert.Equal(2.5, d.ReadDouble());
             Assert.Equal((byte)7, d.ReadByte());
+            Assert.Empty(d.ReadData());
             Assert.Equal(new byte[] { 9, 8 }, d.ReadData());
         }
     }

@@ -67,7 +67,15 @@ namespace Telvovo.IO
         {
             // Send routine
             var tmpResponse = new List<byte>();
-            responseReceived = SendRoutine(request, tmpResponse);
+            try
+            {
+                responseReceived = SendRoutine(request, tmpResponse);
+            }
+            catch (System.IO.IOException)
+            {
+                // The pipe broke while sending: the send failed.
+                responseReceived = false;
+            }
             Response = responseReceived ? tmpResponse.ToArray() : null;
         }
 

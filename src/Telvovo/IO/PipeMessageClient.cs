@@ -43,6 +43,7 @@ namespace Telvovo.IO
                     }
                     catch
                     {
+                        return false;
                     }
 
                     // Stop operation if cancel it.
@@ -74,13 +75,11 @@ namespace Telvovo.IO
 
                 // Read response header.
                 var responseHeader = new byte[4];
-                iar = npClientStream.BeginRead(responseHeader, 0, 4, null, npClientStream);
-                if (WaitComplete(iar) == false)
+                if (ReadComplete(npClientStream, responseHeader, 4) == false)
                 {
                     return false;
                 }
 
-                npClientStream.EndRead(iar);
                 int responseLength = System.BitConverter.ToInt32(responseHeader, 0);
                 if (responseLength < 0)
                 {
@@ -95,13 +94,11 @@ namespace Telvovo.IO
                 
                 // Read response.
                 var responseData = new byte[responseLength];
-                iar = npClientStream.BeginRead(responseData, 0, responseData.Length, null, npClientStream);
-                if (WaitComplete(iar) == false)
+                if (ReadComplete(npClientStream, responseData, responseData.Length) == false)
                 {
                     return false;
                 }
 
-                npClientStream.EndRead(iar);
                 response.AddRange(responseData);
 
                 // Operation successful completed.

@@ -74,26 +74,21 @@ namespace Telvovo.IO
                     }
 
                     var messageHeader = new byte[4];
-                    iar = npServerStream.BeginRead(messageHeader, 0, 4, null, npServerStream);
-                    if (WaitComplete(iar) == false)
+                    if (ReadComplete(npServerStream, messageHeader, 4) == false)
                     {
                         npServerStream.Disconnect();
                         continue;
                     }
 
-                    npServerStream.EndRead(iar);
                     int messageLength = System.BitConverter.ToInt32(messageHeader, 0);
 
                     // Read message.
                     var messageData = new byte[messageLength];
-                    iar = npServerStream.BeginRead(messageData, 0, messageData.Length, null, npServerStream);
-                    if (WaitComplete(iar) == false)
+                    if (ReadComplete(npServerStream, messageData, messageData.Length) == false)
                     {
                         npServerStream.Disconnect();
                         continue;
                     }
-
-                    npServerStream.EndRead(iar);
 
                     var responseData = new List<byte>();
                     if (handler != null)
@@ -126,7 +121,14 @@ namespace Telvovo.IO
                 {
                 }
 
-                npServerStream.Disconnect();
+                // Disconnect throws on a pipe that no client has connected to.
+                try
+                {
+                    npServerStream.Disconnect();
+                }
+                catch
+                {
+                }
             }
 
             // Dispose if target server closed.

@@ -53,7 +53,13 @@ namespace Telvovo.IO
                 {
                 }
                 if (IsCancellationRequired)
+                {
+                    // A waiter for the connect result is released, and the pipe is freed.
+                    pipeClient.Dispose();
+                    connectedResult = false;
+                    hasConnectedResult.Set();
                     return;
+                }
             }
 
             // connectedResult must be written before hasConnectedResult is signalled, so a waiter
@@ -74,7 +80,7 @@ namespace Telvovo.IO
                     // If the write does not complete, the routine ends without signalling
                     // dataSended, so a sender waiting on it is not released.
                     if (!WaitComplete(writeResult))
-                        return;
+                        break;
 
                     pipeClient.EndWrite(writeResult);
 
@@ -85,6 +91,8 @@ namespace Telvovo.IO
                     dataSended.Set();
                 }
             }
+
+            pipeClient.Dispose();
         }
     }
 }

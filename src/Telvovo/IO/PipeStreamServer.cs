@@ -1,5 +1,6 @@
 using System;
 using System.IO.Pipes;
+using System.Linq;
 using System.Threading;
 using static Telvovo.IO.StreamServer;
 
@@ -53,8 +54,9 @@ namespace Telvovo.IO
             if (pipeServer == null)
                 return;
 
-            // One buffer is reused for every read. The handler always gets this same array, and
-            // the next read overwrites it, so a handler must copy any bytes it keeps.
+            // One buffer is reused for every read. The handler gets this same array when a read
+            // fills it, else a copy of just the bytes read. The next read overwrites the buffer, so
+            // a handler must copy any bytes it keeps.
             var buffer = new byte[bufferSize];
             while (!IsCancellationRequired)
             {
@@ -74,20 +76,24 @@ namespace Telvovo.IO
                             // The pipe is disconnected before the routine ends, so it is not left
                             // bound to a client.
                             pipeServer.Disconnect();
-                            return;
+                            break;
                         }
 
                         // A read of 0 bytes means the client has gone: the pipe is freed for the
                         // next client, which the outer loop waits for.
-                        if (pipeServer.EndRead(readResult) == 0)
+                        var read = pipeServer.EndRead(readResult);
+                        if (read == 0)
                         {
                             pipeServer.Disconnect();
                             break;
                         }
-                        handler(this, handlerParam, buffer);
+                        handler(this, handlerParam, read == buffer.Length ? buffer : buffer.Take(read).ToArray());
                     }
                 }
             }
+
+            // Dispose if the server is stopped, so the pipe name is free again.
+            pipeServer.Dispose();
         }
     }
 }

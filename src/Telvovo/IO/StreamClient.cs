@@ -153,7 +153,14 @@ namespace Telvovo.IO
         /// </summary>
         protected override void Routine()
         {
-            SendRoutine(hasConnectedResult, ref connectedResult, dataReady, dataSended, ref data);
+            try
+            {
+                SendRoutine(hasConnectedResult, ref connectedResult, dataReady, dataSended, ref data);
+            }
+            catch (System.IO.IOException)
+            {
+                // The pipe broke while sending: the routine ends, and Send reports false.
+            }
         }
     }
 }

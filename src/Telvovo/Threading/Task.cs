@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading;
 
 namespace Telvovo.Threading
@@ -84,6 +85,33 @@ namespace Telvovo.Threading
         protected bool WaitComplete(IAsyncResult asyncOperation, int msTimeout = Timeout.Infinite)
         {
             return asyncOperation.AsyncWaitHandle.Wait(cancellationRequired, msTimeout);
+        }
+
+        /// <summary>
+        /// Reads count bytes from the stream, in as many reads as they take.
+        /// </summary>
+        /// <returns>true if all bytes read, otherwise false (cancel operation or end of stream).</returns>
+        protected bool ReadComplete(Stream stream, byte[] buffer, int count)
+        {
+            var offset = 0;
+            while (offset < count)
+            {
+                var iar = stream.BeginRead(buffer, offset, count - offset, null, stream);
+                if (WaitComplete(iar) == false)
+                {
+                    return false;
+                }
+
+                var read = stream.EndRead(iar);
+                if (read == 0)
+                {
+                    return false;
+                }
+
+                offset += read;
+            }
+
+            return true;
         }
 
         /// <summary>

@@ -111,7 +111,7 @@ namespace Telvovo.Utils
 
         public VEncoder Add(byte[] data)
         {
-            if (data == null || data.Length == 0) return this;
+            if (data == null) data = new byte[0];
 
             // data
             var dsDataLength = BitConverter.GetBytes(data.Length);
