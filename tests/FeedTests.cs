@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using LMaxFeeder;
 using LMaxFeeder.Models;
@@ -177,6 +179,31 @@ namespace LMaxFeeder.Tests
             a.Writer.Close();
             a.SyncWrite(9, 9);
             Assert.Equal(bytes, File.ReadAllBytes(mapping));
+        }
+
+        [Fact]
+        public void StopEndsTheFeedWhileTheServerIsSilent()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var window = new FeedWindow();
+            var receiver = new DorvevikReceiver();
+            receiver.Start(window, "trader", "pw", "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, false);
+            using var silent = listener.AcceptTcpClient();
+            listener.Stop();
+            // The server asks for the login, takes the answer, then says nothing more.
+            var stream = silent.GetStream();
+            stream.Write(BitConverter.GetBytes(4));
+            stream.Write(BitConverter.GetBytes((int)MsgToFeedType.Auth));
+            stream.ReadExactly(new byte[4]);
+            Thread.Sleep(300);
+
+            var stopper = new Thread(() => stop(receiver));
+            stopper.Start();
+            Assert.True(stopper.Join(5000));
+            Assert.True(window.Stopped.WaitOne(5000));
+            Assert.Equal(DorvevikReceiverState.Disconnected, receiver.state);
+            Assert.False(logged("FATAL ERROR", 0));
         }
 
         [Fact]

@@ -258,6 +258,9 @@ namespace LMaxFeeder
         {
             SafeInvoke(() =>
             {
+                // A new list, as after a reconnect, replaces the previous writers.
+                foreach (var ws in Model.Current.WorkingSymbols)
+                    ws.Writer.Close();
                 Model.Current.WorkingSymbols.Clear();
                 Model.Current.VisibleSymbols.Clear();
                 lock (idToSymbol) { idToSymbol.Clear(); }

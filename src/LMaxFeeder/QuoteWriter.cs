@@ -47,15 +47,18 @@ namespace LMaxFeeder
 
         public void Close()
         {
-            if (hMapFile != InvalidHandleValue)
+            // A failed create gives a null handle. A closed writer writes nothing and is not
+            // closed twice.
+            if (hMapFile != IntPtr.Zero)
                 CloseHandle(hMapFile);
+            hMapFile = IntPtr.Zero;
         }
 
 
 
         public void Write(double bid, double ask)
         {
-            if (hMapFile != InvalidHandleValue)
+            if (hMapFile != IntPtr.Zero)
             {
                 // A view is mapped for each write and released right after, so no view stays open
                 // between quotes.

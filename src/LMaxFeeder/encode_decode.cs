@@ -99,7 +99,7 @@ namespace LMaxFeeder
         {
             popIndex = pos;
             popSize = size;
-            if (pos + size <= data.Length)
+            if (size <= data.Length - pos)
             {
                 pos += size;
                 return true;

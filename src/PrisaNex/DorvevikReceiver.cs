@@ -12,6 +12,7 @@ namespace PrisaNex
         ManualResetEvent threadStop;
         ManualResetEvent threadStopped;
         IDorvevikEventReceiver eventReceiver;
+        TcpClient connection;
         string login;
         string password;
         string serverIp;
@@ -82,7 +83,11 @@ namespace PrisaNex
             if (threadStop != null)
             {
                 threadStop.Set();
+                // A read that waits on a silent server ends when its connection is closed.
+                Close(connection);
                 threadStopped.WaitOne();
+                threadStop.Dispose();
+                threadStopped.Dispose();
             }
 
             threadStop = null;
@@ -174,6 +179,7 @@ namespace PrisaNex
                     try
                     {
                         lmaxApi = new TcpClient();
+                        connection = lmaxApi;
                         lmaxApi.NoDelay = true;
                         var result = lmaxApi.BeginConnect(serverIp, serverPort, null, null);
 
@@ -314,7 +320,11 @@ namespace PrisaNex
                     }
                     catch (Exception ex)
                     {
-                        Model.LogInfo("FATAL ERROR " + ex.Message);
+                        // A connection closed by Stop is no failure.
+                        if (threadStop.WaitOne(0) == false)
+                        {
+                            Model.LogInfo("FATAL ERROR " + ex.Message);
+                        }
                         Close(lmaxApi);
                         step = 100;
                     }
@@ -345,8 +355,10 @@ namespace PrisaNex
 
             Close(lmaxApi);
             changeState(DorvevikReceiverState.Disconnected);
+            // Taken before the stop is signalled, as a new Start may then replace it.
+            var stoppedReceiver = eventReceiver;
             threadStopped.Set();
-            eventReceiver.QuoteStop();
+            stoppedReceiver.QuoteStop();
         }
     }
 }
