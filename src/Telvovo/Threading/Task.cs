@@ -55,7 +55,7 @@ namespace Telvovo.Threading
         public void Stop()
         {
             cancellationRequired.Set();
-            Wait(-1);
+            Wait(Timeout.Infinite);
         }
 
         /// <summary>
