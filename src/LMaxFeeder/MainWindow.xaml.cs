@@ -107,7 +107,7 @@ namespace LMaxFeeder
                     receiver.AddLog(s);
                 } catch { }
             }
-            response.Add((byte)1);
+            response.Add(1);
         }
 
         /// <summary>
