@@ -245,25 +245,24 @@ namespace PrisaNex
 
                             ping = (decimal)(DateTime.UtcNow - pingDateTime).TotalMilliseconds;
 
-                            var msgToFeedType = (int)MsgFromFeedType.Nothing;
+                            var msgFromFeedType = (int)MsgFromFeedType.Nothing;
                             if ((DateTime.UtcNow - logDateTime).TotalSeconds > 60)
                             {
                                 lock (logs)
                                 {
-                                    if (logs.Count > 0) msgToFeedType = (int)MsgFromFeedType.Logs;
+                                    if (logs.Count > 0) msgFromFeedType = (int)MsgFromFeedType.Logs;
                                 }
                             }
-                            encoder.addInt(msgToFeedType);
+                            encoder.addInt(msgFromFeedType);
 
-                            if (msgToFeedType == (int)MsgFromFeedType.Logs)
+                            if (msgFromFeedType == (int)MsgFromFeedType.Logs)
                             {
                                 lock (logs)
                                 {
                                     var list = new List<string>();
                                     for (var limit = 100; limit > 0 && logs.Count > 0; limit--)
                                     {
-                                        var str = logs.Dequeue();
-                                        list.Add(str);
+                                        list.Add(logs.Dequeue());
                                     }
 
                                     encoder.addInt(list.Count);
