@@ -22,9 +22,8 @@ namespace Telvovo.Utils
         {
             if (String.IsNullOrEmpty(value)) return this;
 
-            var dataValue = Encoding.UTF8.GetBytes(value);
             var addData = new List<byte>();
-            addData.AddRange(dataValue);
+            addData.AddRange(Encoding.UTF8.GetBytes(value));
             addData.Add(0);
 
             Add(name, addData.ToArray());
@@ -39,13 +38,11 @@ namespace Telvovo.Utils
 
             // name
             var dataname = Encoding.UTF8.GetBytes(name);
-            var datalength = BitConverter.GetBytes(dataname.Length);
-            this.data.AddRange(datalength);
+            this.data.AddRange(BitConverter.GetBytes(dataname.Length));
             this.data.AddRange(dataname);
 
             // data
-            var dsDataLength = BitConverter.GetBytes(data.Length);
-            this.data.AddRange(dsDataLength);
+            this.data.AddRange(BitConverter.GetBytes(data.Length));
             this.data.AddRange(data);
 
             return this;
@@ -114,8 +111,7 @@ namespace Telvovo.Utils
             if (data == null) data = new byte[0];
 
             // data
-            var dsDataLength = BitConverter.GetBytes(data.Length);
-            this.data.AddRange(dsDataLength);
+            this.data.AddRange(BitConverter.GetBytes(data.Length));
             this.data.AddRange(data);
 
             return this;
